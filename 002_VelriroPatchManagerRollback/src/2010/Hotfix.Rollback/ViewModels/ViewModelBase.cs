@@ -1,0 +1,7 @@
+using ReactiveUI;
+
+namespace Velriro.PatchManager.Rollback.ViewModels;
+
+public class ViewModelBase : ReactiveObject
+{
+}
