@@ -37,6 +37,18 @@ public class ModuleRegistryConfig
 	public string? KeyName64 { get; set; }
 	
 	/// <summary>
+	/// Registry path and value name of the module's install directory.
+	/// </summary>
+	[JsonPropertyName("installPath")]
+	public RegistryPathConfig InstallPath { get; set; } = new();
+	
+	/// <summary>
+	/// Registry path and value name of the module's version.
+	/// </summary>
+	[JsonPropertyName("version")]
+	public RegistryPathConfig Version { get; set; } = new();
+	
+	/// <summary>
 	/// Gets the effective registry path for the specified bit architecture.
 	/// </summary>
 	/// <param name="registryView32Bit">True for 32-bit applications, false for 64-bit applications</param>
@@ -150,5 +162,96 @@ public class ModuleRegistryConfig
 	{
 		// Must have at least 64-bit path and key name (traditional values)
 		return !string.IsNullOrEmpty(RegistryPath64) && !string.IsNullOrEmpty(KeyName64);
+	}
+}
+
+/// <summary>
+/// Patch configuration (patch-config.json) shared by the patch installer and the rollback.
+/// </summary>
+public class PatchConfiguration
+{
+	public PatchInfo PatchInfo { get; set; } = new();
+	
+	public TargetProducts TargetProducts { get; set; } = new();
+}
+
+/// <summary>
+/// Identity of the patch.
+/// </summary>
+public class PatchInfo
+{
+	public string? Version { get; set; }
+	
+	public string? Description { get; set; }
+}
+
+/// <summary>
+/// Product family, version and modules the patch targets.
+/// </summary>
+public class TargetProducts
+{
+	public string? ProductFamily { get; set; }
+	
+	public string? ProductVersion { get; set; }
+	
+	/// <summary>
+	/// Module configurations by module name.
+	/// </summary>
+	public Dictionary<string, ModuleConfiguration> Modules { get; set; } = new();
+	
+	/// <summary>
+	/// Registry path and value name of the tool suite version.
+	/// </summary>
+	public RegistryPathConfig? SuiteRegistryConfig { get; set; }
+}
+
+/// <summary>
+/// Patch settings of one module.
+/// </summary>
+public class ModuleConfiguration
+{
+	public string? MinVersion { get; set; }
+	
+	public string? MaxVersion { get; set; }
+	
+	/// <summary>
+	/// Version of the module that the patch installed.
+	/// </summary>
+	public string? ProductVersion { get; set; }
+	
+	/// <summary>
+	/// Registry configuration in the new format; null for the legacy layout.
+	/// </summary>
+	public ModuleRegistryConfig? RegistryConfig { get; set; }
+	
+	/// <summary>
+	/// Windows services of the module.
+	/// </summary>
+	public List<string>? ServiceNames { get; set; }
+	
+	/// <summary>
+	/// The module's services; empty where the configuration names none.
+	/// </summary>
+	[JsonIgnore]
+	public IReadOnlyList<string> EffectiveServiceNames => ServiceNames ?? [];
+	
+	/// <summary>
+	/// Gets the module's registry configuration, the legacy layout under Constants.Registry where none is configured.
+	/// </summary>
+	public ModuleRegistryConfig GetEffectiveRegistryConfig(string moduleName)
+	{
+		if (RegistryConfig != null)
+		{
+			return RegistryConfig;
+		}
+		
+		var registryPath = $@"{Constants.Registry.BasePath}\{moduleName}";
+		return new ModuleRegistryConfig
+		{
+			RegistryPath64 = registryPath,
+			KeyName64 = Constants.Registry.VersionValue,
+			InstallPath = new RegistryPathConfig { RegistryPath = registryPath, KeyName = Constants.Registry.InstallDirValue },
+			Version = new RegistryPathConfig { RegistryPath = registryPath, KeyName = Constants.Registry.VersionValue }
+		};
 	}
 }

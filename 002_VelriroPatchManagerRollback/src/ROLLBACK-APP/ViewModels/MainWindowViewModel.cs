@@ -263,7 +263,9 @@ namespace Velriro.PatchManager.Rollback.ViewModels
 
         public void NavigateToProgress(ValidationResult validationResult, List<string> selectedModules)
         {
-            CurrentView = new RollbackProgressViewModel(this, validationResult, selectedModules);
+            var progressViewModel = new RollbackProgressViewModel(this, validationResult, selectedModules);
+            progressViewModel.WhenAnyValue(x => x.ProgressPercentage).Subscribe(percentage => Progress = percentage);
+            CurrentView = progressViewModel;
             CurrentStepIndex = 3;
             IsProcessing = true;
         }

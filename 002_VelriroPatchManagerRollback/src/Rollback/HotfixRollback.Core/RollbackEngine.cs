@@ -686,8 +686,8 @@ public sealed class RollbackEngine
             {
                 var userChoice = await _dialogService.ShowServiceOperationFailureDialogAsync(
                     serviceName: serviceName,
-                    operation: "Stop",
-                    message: $"The service could not be stopped after {SERVICE_AUTOMATIC_RETRIES + 1} automatic retry attempts for module '{moduleName}'. " +
+                    operationType: "Stop",
+                    errorMessage: $"The service could not be stopped after {SERVICE_AUTOMATIC_RETRIES + 1} automatic retry attempts for module '{moduleName}'. " +
                              $"The rollback cannot proceed until this service is stopped. Manual attempt {manualAttempt}/{maxManualRetries}.");
 
                 if (userChoice)
@@ -800,8 +800,8 @@ public sealed class RollbackEngine
             {
                 var userChoice = await _dialogService.ShowServiceOperationFailureDialogAsync(
                     serviceName: serviceName,
-                    operation: "Start",
-                    message: $"The service could not be started after {SERVICE_AUTOMATIC_RETRIES + 1} automatic retry attempts for module '{moduleName}'. " +
+                    operationType: "Start",
+                    errorMessage: $"The service could not be started after {SERVICE_AUTOMATIC_RETRIES + 1} automatic retry attempts for module '{moduleName}'. " +
                              $"The files have been rolled back successfully, but the service needs to be started. Manual attempt {manualAttempt}/{maxManualRetries}.");
 
                 if (userChoice)

@@ -191,18 +191,18 @@ public sealed class TransactionalRollbackEngine
             _logger.LogInformation("PHASE COMMIT completed successfully");
 
             // ALL PHASES SUCCEEDED - Mark as successful and cleanup
-            _snapshotManifest.CurrentPhase = RollbackPhase.Completed;
+            _snapshotManifest.CurrentPhase = RollbackPhase.Complete;
             _snapshotManifest.IsSuccessful = true;
             _snapshotManifest.TransactionEndTime = DateTime.Now;
 
-            progress?.Report((RollbackPhase.Completed.GetDisplayName(), "Cleaning up...", 95));
+            progress?.Report((RollbackPhase.Complete.GetDisplayName(), "Cleaning up...", 95));
             await _snapshotManager.CleanupSnapshotAsync(snapshotRootPath);
 
             _logger.LogInformation("TRANSACTIONAL ROLLBACK COMPLETED SUCCESSFULLY");
             _logger.LogInformation("System rolled back to version: {ToVersion}", _snapshotManifest.RollbackToVersion);
             _logger.LogInformation("Modules rolled back: {Modules}", string.Join(", ", moduleNames));
 
-            progress?.Report((RollbackPhase.Completed.GetDisplayName(), "Rollback completed successfully!", 100));
+            progress?.Report((RollbackPhase.Complete.GetDisplayName(), "Rollback completed successfully!", 100));
 
             return (true, results, false);
         }
@@ -657,7 +657,7 @@ public sealed class TransactionalRollbackEngine
             }
 
             // Perform revert
-            var revertResult = await _snapshotManager.RestoreModuleFromSnapshotAsync(moduleSnapshot, revertPatchedState: true);
+            var revertResult = await _snapshotManager.RestoreModuleFromSnapshotAsync(moduleSnapshot, isFinalRevert: true);
             result.FilesReverted = revertResult.FilesReverted;
             result.FilesFailedToRevert = revertResult.FilesFailed;
             

@@ -362,8 +362,8 @@ public sealed class ValidationEngine
                         }
                     }
                 }
-                else if (file.OperationType == BackupOperationType.FileModified || 
-                    file.OperationType == BackupOperationType.FileDeleted)
+                else if (file.OperationType == BackupOperationType.Modified || 
+                    file.OperationType == BackupOperationType.Deleted)
                 {
                     // Count the original file that will be snapshotted
                     if (File.Exists(file.OriginalPath))
