@@ -117,6 +117,7 @@ internal sealed class TestBackup : IDisposable
             File.WriteAllText(backupPath, backedUp);
         }
 
+        var size = (backedUp ?? installed)!.Length;
         Backup.BackedUpFiles.Add(new BackedUpFile
         {
             Module = module,
@@ -124,9 +125,9 @@ internal sealed class TestBackup : IDisposable
             BackupPath = backupPath,
             ManifestPath = file,
             Hash = backedUp == null ? null : Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(backedUp))),
-            Size = (backedUp ?? installed)!.Length,
+            Size = size,
             OperationType = operation
         });
-        Backup.TotalSize += (backedUp ?? installed)!.Length;
+        Backup.TotalSize += size;
     }
 }
