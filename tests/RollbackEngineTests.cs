@@ -80,6 +80,35 @@ public class RollbackEngineTests
     }
 
     [Fact]
+    public async Task MissingBackupCopyMakesTheEngineRevert()
+    {
+        using var backup = new TestBackup("FTK");
+        File.Delete(backup.Backup.BackedUpFiles.First(f => f.ManifestPath == "app.dll").BackupPath!);
+
+        var (success, results, wasReverted) = await RollbackTransactionalAsync(backup, "FTK");
+
+        Assert.False(success);
+        Assert.True(wasReverted);
+        AssertPatchedState(backup, "FTK");
+        Assert.Equal(1, Assert.Single(results).FilesFailedToRestore);
+    }
+
+    [Fact]
+    public async Task ErrorBeforeExecuteRestartsServicesAndRemovesTheSnapshot()
+    {
+        using var backup = new TestBackup("FTK");
+        backup.Backup.PreviousModuleVersions.Remove("FTK");
+
+        var (success, _, wasReverted) = await RollbackTransactionalAsync(backup, "FTK");
+
+        Assert.False(success);
+        Assert.False(wasReverted);
+        AssertPatchedState(backup, "FTK");
+        Assert.Equal("Running", backup.ServiceState("FTKService"));
+        Assert.False(Directory.Exists(Path.Combine(backup.BackupDirectory, ".rollback-transaction")));
+    }
+
+    [Fact]
     public async Task RollbackEngineRollsOneModuleBack()
     {
         using var backup = new TestBackup("FTK");
@@ -92,6 +121,19 @@ public class RollbackEngineTests
         Assert.Null(backup.Installed("FTK", "new.dll"));
         Assert.Equal(TestBackup.PreviousVersion, backup.RegistryValue("FTK", "Version"));
         Assert.Equal("Running", backup.ServiceState("FTKService"));
+    }
+
+    [Fact]
+    public async Task RollbackEngineCountsAMissingBackupCopyAsFailed()
+    {
+        using var backup = new TestBackup("FTK");
+        File.Delete(backup.Backup.BackedUpFiles.First(f => f.ManifestPath == "app.dll").BackupPath!);
+
+        var result = await new RollbackEngine(NullLogger<RollbackEngine>.Instance).RollbackModuleAsync(backup.Backup, "FTK");
+
+        Assert.False(result.IsSuccessful);
+        Assert.Equal((2, 1), (result.FilesRestored, result.FilesFailedToRestore));
+        Assert.Equal("patched app", backup.Installed("FTK", "app.dll"));
     }
 
     [Fact]

@@ -391,9 +391,16 @@ public sealed class RollbackEngine
                 }
 
                 // Validate backup exists
-                if (string.IsNullOrEmpty(backupFile.BackupPath) || !File.Exists(backupFile.BackupPath))
+                if (string.IsNullOrEmpty(backupFile.BackupPath))
                 {
                     _logger.LogDebug("Skipping file with no backup: {Path}", backupFile.OriginalPath);
+                    continue;
+                }
+
+                if (!File.Exists(backupFile.BackupPath))
+                {
+                    _logger.LogError("Backup file missing, cannot restore: {Path}", backupFile.BackupPath);
+                    filesFailed++;
                     continue;
                 }
 

@@ -218,6 +218,12 @@ public sealed class TransactionalRollbackEngine
                 overallRevertTriggered = true;
                 await RevertAllModulesAsync(backup, results, progress);
             }
+            else
+            {
+                // Cleanup snapshot directory and restart services before abort
+                await _snapshotManager.CleanupSnapshotAsync(snapshotRootPath);
+                await RestartAllStoppedServicesAsync(results, progress);
+            }
 
             return (false, results, overallRevertTriggered);
         }
@@ -863,10 +869,17 @@ public sealed class TransactionalRollbackEngine
                 }
 
                 // For modified/locked files: Restore from backup
-                if (string.IsNullOrEmpty(backupFile.BackupPath) || !File.Exists(backupFile.BackupPath))
+                if (string.IsNullOrEmpty(backupFile.BackupPath))
                 {
                     filesSkippedNoBackup++;
                     _logger.LogWarning("Backup file not found, skipping restore: {Path}", backupFile.OriginalPath);
+                    continue;
+                }
+
+                if (!File.Exists(backupFile.BackupPath))
+                {
+                    _logger.LogError("Backup file missing, cannot restore: {Path}", backupFile.BackupPath);
+                    filesFailed++;
                     continue;
                 }
 
