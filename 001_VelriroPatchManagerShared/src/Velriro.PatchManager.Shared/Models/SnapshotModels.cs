@@ -49,7 +49,7 @@ public class ModuleSnapshot
 	public string ModuleName { get; set; } = default!;
 	
 	/// <summary>
-	/// PatchedVersion of the module before patching
+	/// Version of the module as patched, read before the rollback
 	/// </summary>
 	public string PatchedVersion { get; set; } = default!;
 	

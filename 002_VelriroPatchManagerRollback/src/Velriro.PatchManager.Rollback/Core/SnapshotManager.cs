@@ -111,20 +111,20 @@ public class SnapshotManager
                     if (File.Exists(backupFile.OriginalPath))
                     {
                         _logger.LogInformation("Snapshotting ADDED file (for revert safety): {Path}", backupFile.OriginalPath);
-                        var snapshotResult = await SnapshotSingleFileWithRetryAsync(
+                        var snapshotFile = await SnapshotSingleFileWithRetryAsync(
                             backupFile.OriginalPath,
                             moduleSnapshotPath,
                             backupFile.ManifestPath);
 
-                        if (snapshotResult != null)
+                        if (snapshotFile != null)
                         {
-                            moduleSnapshot.Files.Add(snapshotResult);
+                            moduleSnapshot.Files.Add(snapshotFile);
                             result.FilesSnapshotted++;
-                            result.TotalSize += snapshotResult.Size;
+                            result.TotalSize += snapshotFile.Size;
 
                             _logger.LogInformation("Snapshot created: {Path} (hash: {Hash}, size: {Size} bytes)",
-                                backupFile.OriginalPath, snapshotResult.Hash.Substring(0, Math.Min(16, snapshotResult.Hash.Length)) + "...",
-                                snapshotResult.Size);
+                                backupFile.OriginalPath, snapshotFile.Hash.Substring(0, Math.Min(16, snapshotFile.Hash.Length)) + "...",
+                                snapshotFile.Size);
                         }
                         else
                         {
@@ -150,20 +150,20 @@ public class SnapshotManager
                     {
                         _logger.LogInformation("Snapshotting {OperationType} file: {Path}",
                             backupFile.OperationType.ToString().ToUpper(), backupFile.OriginalPath);
-                        var snapshotResult = await SnapshotSingleFileWithRetryAsync(
+                        var snapshotFile = await SnapshotSingleFileWithRetryAsync(
                             backupFile.OriginalPath,
                             moduleSnapshotPath,
                             backupFile.ManifestPath);
 
-                        if (snapshotResult != null)
+                        if (snapshotFile != null)
                         {
-                            moduleSnapshot.Files.Add(snapshotResult);
+                            moduleSnapshot.Files.Add(snapshotFile);
                             result.FilesSnapshotted++;
-                            result.TotalSize += snapshotResult.Size;
+                            result.TotalSize += snapshotFile.Size;
 
                             _logger.LogInformation("Snapshot created: {Path} (hash: {Hash}, size: {Size} bytes)",
-                                backupFile.OriginalPath, snapshotResult.Hash.Substring(0, Math.Min(16, snapshotResult.Hash.Length)) + "...",
-                                snapshotResult.Size);
+                                backupFile.OriginalPath, snapshotFile.Hash.Substring(0, Math.Min(16, snapshotFile.Hash.Length)) + "...",
+                                snapshotFile.Size);
                         }
                         else
                         {

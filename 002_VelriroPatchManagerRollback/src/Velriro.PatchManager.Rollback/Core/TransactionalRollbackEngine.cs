@@ -68,12 +68,12 @@ public sealed class TransactionalRollbackEngine
         var transactionId = Guid.NewGuid();
         var snapshotRootPath = Path.Combine(backup.BackupLocation, ".rollback-transaction");
         var currentVersion = backup.PatchConfiguration?.TargetProducts.Modules.Values.FirstOrDefault()?.ProductVersion ?? "Unknown";
-        var patchedVersion = backup.PreviousModuleVersions.Values.FirstOrDefault() ?? "Unknown";
+        var previousVersion = backup.PreviousModuleVersions.Values.FirstOrDefault() ?? "Unknown";
 
         _logger.LogInformation("TRANSACTIONAL ROLLBACK STARTED");
         _logger.LogInformation("Transaction ID: {TransactionId}", transactionId);
         _logger.LogInformation("Rolling back FROM version: {FromVersion} TO version: {ToVersion}",
-            currentVersion, patchedVersion);
+            currentVersion, previousVersion);
         _logger.LogInformation("Modules selected: {Modules}", string.Join(", ", moduleNames));
         
         _snapshotManifest = new SnapshotManifest

@@ -359,8 +359,8 @@ public class RollbackProgressViewModel : ViewModelBase
                     }
                     else
                     {
-                        var previousVersion = result.ModuleResults.FirstOrDefault()?.PatchedVersion ?? "previous";
-                        CurrentStatus = $"↶ Rollback failed - System reverted to version {previousVersion}";
+                        var patchedVersion = result.ModuleResults.FirstOrDefault()?.PatchedVersion ?? "previous";
+                        CurrentStatus = $"↶ Rollback failed - System reverted to version {patchedVersion}";
                     }
                 }
                 else if (result.IsFullySuccessful)
