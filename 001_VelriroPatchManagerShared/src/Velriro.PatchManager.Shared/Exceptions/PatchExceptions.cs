@@ -8,12 +8,12 @@ public class PatchException : Exception
 	public string ErrorCode { get; }
 	public string? ModuleName { get; }
 
-	public PatchException() => ErrorCode = "GENERAL_ERROR";
+	public PatchException() => ErrorCode = Constants.ErrorCodes.GeneralError;
 	
-	public PatchException(string message) : base(message) => ErrorCode = "GENERAL_ERROR";
+	public PatchException(string message) : base(message) => ErrorCode = Constants.ErrorCodes.GeneralError;
 	
 	public PatchException(string message, Exception innerException) : base(message, innerException) => 
-		ErrorCode = "GENERAL_ERROR";
+		ErrorCode = Constants.ErrorCodes.GeneralError;
 		
 	public PatchException(string errorCode, string message, string? moduleName = null, Exception? innerException = null) 
 		: base(message, innerException)
@@ -28,13 +28,13 @@ public class PatchException : Exception
 /// </summary>
 public sealed class ModuleNotFoundException : PatchException
 {
-	public ModuleNotFoundException() : base("MODULE_NOT_FOUND", "Module not found.") { }
+	public ModuleNotFoundException() : base(Constants.ErrorCodes.ModuleNotFound, "Module not found.") { }
 	
 	public ModuleNotFoundException(string moduleName) 
-		: base("MODULE_NOT_FOUND", $"Module '{moduleName}' is not installed on this system.", moduleName) { }
+		: base(Constants.ErrorCodes.ModuleNotFound, $"Module '{moduleName}' is not installed on this system.", moduleName) { }
 
 	public ModuleNotFoundException(string moduleName, Exception innerException) 
-		: base("MODULE_NOT_FOUND", $"Module '{moduleName}' is not installed on this system.", moduleName, innerException) { }
+		: base(Constants.ErrorCodes.ModuleNotFound, $"Module '{moduleName}' is not installed on this system.", moduleName, innerException) { }
 }
 
 /// <summary>
@@ -45,18 +45,18 @@ public sealed class VersionIncompatibleException : PatchException
 	public Version InstalledVersion { get; }
 	public Version RequiredVersion { get; }
 	
-	public VersionIncompatibleException() : base("VERSION_INCOMPATIBLE", "Version is incompatible.") =>
+	public VersionIncompatibleException() : base(Constants.ErrorCodes.VersionIncompatible, "Version is incompatible.") =>
 		InstalledVersion = RequiredVersion = new Version(0, 0, 0, 0);
 
-	public VersionIncompatibleException(string message) : base("VERSION_INCOMPATIBLE", message) => 
+	public VersionIncompatibleException(string message) : base(Constants.ErrorCodes.VersionIncompatible, message) => 
 		InstalledVersion = RequiredVersion = new Version(0, 0, 0, 0);
 
 	public VersionIncompatibleException(string message, Exception innerException) 
-		: base("VERSION_INCOMPATIBLE", message, null, innerException) => 
+		: base(Constants.ErrorCodes.VersionIncompatible, message, null, innerException) => 
 		InstalledVersion = RequiredVersion = new Version(0, 0, 0, 0);
 
 	public VersionIncompatibleException(string moduleName, Version installedVersion, Version requiredVersion) 
-		: base("VERSION_INCOMPATIBLE", $"Module '{moduleName}' version {installedVersion} is not compatible. Minimum required version is {requiredVersion}.", moduleName)
+		: base(Constants.ErrorCodes.VersionIncompatible, $"Module '{moduleName}' version {installedVersion} is not compatible. Minimum required version is {requiredVersion}.", moduleName)
 	{
 		InstalledVersion = installedVersion;
 		RequiredVersion = requiredVersion;
@@ -70,17 +70,17 @@ public sealed class HashValidationException : PatchException
 {
 	public string FilePath { get; }
 	
-	public HashValidationException() : base("HASH_VALIDATION_FAILED", "Hash validation failed.") => 
+	public HashValidationException() : base(Constants.ErrorCodes.HashValidationFailed, "Hash validation failed.") => 
 		FilePath = string.Empty;
 		
-	public HashValidationException(string message) : base("HASH_VALIDATION_FAILED", message) => 
+	public HashValidationException(string message) : base(Constants.ErrorCodes.HashValidationFailed, message) => 
 		FilePath = string.Empty;
 		
-	public HashValidationException(string message, Exception innerException) : base("HASH_VALIDATION_FAILED", message, null, innerException) => 
+	public HashValidationException(string message, Exception innerException) : base(Constants.ErrorCodes.HashValidationFailed, message, null, innerException) => 
 		FilePath = string.Empty;
 	
 	public HashValidationException(string filePath, string? moduleName = null) 
-		: base("HASH_VALIDATION_FAILED", $"Hash validation failed for file: {filePath}", moduleName)
+		: base(Constants.ErrorCodes.HashValidationFailed, $"Hash validation failed for file: {filePath}", moduleName)
 	{
 		FilePath = filePath;
 	}
@@ -91,14 +91,14 @@ public sealed class HashValidationException : PatchException
 /// </summary>
 public sealed class BackupException : PatchException
 {
-	public BackupException() : base("BACKUP_FAILED", "Backup operation failed.") { }
+	public BackupException() : base(Constants.ErrorCodes.BackupFailed, "Backup operation failed.") { }
 	
-	public BackupException(string message) : base("BACKUP_FAILED", message) { }
+	public BackupException(string message) : base(Constants.ErrorCodes.BackupFailed, message) { }
 	
-	public BackupException(string message, Exception innerException) : base("BACKUP_FAILED", message, null, innerException) { }
+	public BackupException(string message, Exception innerException) : base(Constants.ErrorCodes.BackupFailed, message, null, innerException) { }
 	
 	public BackupException(string message, string moduleName, Exception? innerException = null) 
-		: base("BACKUP_FAILED", message, moduleName, innerException) { }
+		: base(Constants.ErrorCodes.BackupFailed, message, moduleName, innerException) { }
 }
 
 /// <summary>
@@ -108,17 +108,17 @@ public sealed class ServiceControlException : PatchException
 {
 	public string ServiceName { get; }
 	
-	public ServiceControlException() : base("SERVICE_CONTROL_FAILED", "Service control operation failed.") => 
+	public ServiceControlException() : base(Constants.ErrorCodes.ServiceControlFailed, "Service control operation failed.") => 
 		ServiceName = string.Empty;
 
-	public ServiceControlException(string message) : base("SERVICE_CONTROL_FAILED", message) => 
+	public ServiceControlException(string message) : base(Constants.ErrorCodes.ServiceControlFailed, message) => 
 		ServiceName = string.Empty;
 		
-	public ServiceControlException(string message, Exception innerException) : base("SERVICE_CONTROL_FAILED", message, null, innerException) => 
+	public ServiceControlException(string message, Exception innerException) : base(Constants.ErrorCodes.ServiceControlFailed, message, null, innerException) => 
 		ServiceName = string.Empty;
 	
 	public ServiceControlException(string serviceName, string message, Exception? innerException = null) 
-		: base("SERVICE_CONTROL_FAILED", message, null, innerException)
+		: base(Constants.ErrorCodes.ServiceControlFailed, message, null, innerException)
 	{
 		ServiceName = serviceName;
 	}
