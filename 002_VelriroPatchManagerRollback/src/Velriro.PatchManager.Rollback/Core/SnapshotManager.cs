@@ -413,8 +413,7 @@ public class SnapshotManager
                 // Try to delete what we can and log the locked files
                 _logger.LogWarning("Directory deletion failed due to file locks, attempting selective cleanup");
 
-                var cleanedUp = await CleanupSnapshotSelectiveAsync(snapshotRootPath);
-                return cleanedUp;
+                return await CleanupSnapshotSelectiveAsync(snapshotRootPath);
             }
         }
         catch (Exception ex)
@@ -431,8 +430,6 @@ public class SnapshotManager
     /// </summary>
     private async Task<bool> CleanupSnapshotSelectiveAsync(string snapshotRootPath)
     {
-        var cleanupSuccess = false;
-
         try
         {
             // First, try to delete all files we can
@@ -447,7 +444,6 @@ public class SnapshotManager
                 catch (Exception deleteEx)
                 {
                     _logger.LogDebug("Failed to delete file {FilePath}: {ErrorMessage}", file, deleteEx.Message);
-                    cleanupSuccess = true; // Mark as success since locked files are expected
                 }
             }
 
@@ -467,7 +463,6 @@ public class SnapshotManager
                 catch (Exception dirEx)
                 {
                     _logger.LogDebug("Failed to delete directory {DirPath}: {ErrorMessage}", dir, dirEx.Message);
-                    cleanupSuccess = true;
                 }
             }
 

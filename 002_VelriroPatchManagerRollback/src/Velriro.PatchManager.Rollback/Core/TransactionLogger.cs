@@ -228,7 +228,7 @@ namespace Velriro.PatchManager.Rollback.Core
         /// </summary>
         public void LogSnapshotStatistics(int totalFiles, int successfulFiles, int failedFiles, long totalSize)
         {
-            LogInfo($"Snapshot Statistics:");
+            LogInfo("Snapshot Statistics:");
             LogInfo($"  Total files: {totalFiles}");
             LogInfo($"  Successful: {successfulFiles}");
             LogInfo($"  Failed: {failedFiles}");

@@ -1,7 +1,6 @@
 using Velriro.PatchManager.Shared.Models;
 using Velriro.PatchManager.Shared.Services;
 using Velriro.PatchManager.Rollback.Models;
-using Velriro.PatchManager.Rollback.Core;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 using System.IO;
@@ -103,7 +102,7 @@ public sealed class TransactionalRollbackEngine
             // PHASE 1: PREPARE - Stop services for all modules
             _logger.LogInformation("PHASE: PREPARE - Stopping services for {ModuleCount} modules", moduleNames.Count);
             _snapshotManifest.CurrentPhase = RollbackPhase.Prepare;
-            progress?.Report((RollbackPhase.Prepare.GetDisplayName(), $"Preparing rollback (stopping services)...", 5));
+            progress?.Report((RollbackPhase.Prepare.GetDisplayName(), "Preparing rollback (stopping services)...", 5));
 
             var prepareResult = await PrepareAllModulesAsync(backup, moduleNames, results, progress);
             if (!prepareResult.Success)
@@ -373,7 +372,7 @@ public sealed class TransactionalRollbackEngine
             var snapshotResult = await _snapshotManager.CreateModuleSnapshotAsync(
                 moduleName,
                 backup,
-                _snapshotManifest!.SnapshotRootPath!,
+                _snapshotManifest!.SnapshotRootPath,
                 moduleSnapshot);
 
             if (!snapshotResult.IsSuccessful)
@@ -996,7 +995,7 @@ public sealed class TransactionalRollbackEngine
         try
         {
             using var controller = new ServiceController(serviceName);
-            var status = controller.Status; // Accessing the status property will throw an exception if the service doesn't exist
+            _ = controller.Status; // Accessing the status property will throw an exception if the service doesn't exist
             return true;
         }
         catch
@@ -1310,7 +1309,7 @@ public sealed class TransactionalRollbackEngine
             {
                 var errorMessage = $"The service could not be started after {SERVICE_AUTOMATIC_RETRIES + 1} automatic retry attempts for module '{moduleName}'. " +
                                   $"The files have been rolled back, but the service needs to be started. Manual attempt {manualAttempt}/{maxManualRetries}. " +
-                                  $"If you cancel, the rollback will be reverted to the previous patched state.";
+                                  "If you cancel, the rollback will be reverted to the previous patched state.";
 
                 var userWantsRetry = await _dialogService.ShowServiceOperationFailureDialogAsync(
                     serviceName, "Start", errorMessage);

@@ -294,7 +294,7 @@ public sealed class ValidationEngine
                     result.AddWarning($"Module {moduleName} version mismatch:");
                     result.AddWarning($"  Expected (from backup): {productVersion}");
                     result.AddWarning($"  Current (installed):    {currentVersion}");
-                    result.AddWarning($"  This module cannot be rolled back (version mismatch)");
+                    result.AddWarning("  This module cannot be rolled back (version mismatch)");
                     
                     _logger.LogWarning(
                         "Version mismatch for module {Module}: product version {ProductVersion}, current {Current}",
@@ -353,8 +353,7 @@ public sealed class ValidationEngine
                     {
                         try
                         {
-                            long currentFileSize = new FileInfo(file.OriginalPath).Length;
-                            snapshotSize += currentFileSize;
+                            snapshotSize += new FileInfo(file.OriginalPath).Length;
                         }
                         catch 
                         { 
@@ -370,8 +369,7 @@ public sealed class ValidationEngine
                     {
                         try
                         {
-                            long currentFileSize = new FileInfo(file.OriginalPath).Length;
-                            snapshotSize += currentFileSize;
+                            snapshotSize += new FileInfo(file.OriginalPath).Length;
                         }
                         catch 
                         { 
@@ -402,7 +400,7 @@ public sealed class ValidationEngine
             
             if (driveInfo.AvailableFreeSpace < requiredSpace)
             {
-                result.AddError($"Insufficient disk space for transactional rollback");
+                result.AddError("Insufficient disk space for transactional rollback");
                 result.AddError($"  Available: {driveInfo.AvailableFreeSpace / 1024.0 / 1024.0:F2} MB");
                 result.AddError($"  Required: {requiredSpace / 1024.0 / 1024.0:F2} MB (4x snapshot size for transaction safety)");
                 result.AddError($"  Please free up at least {(requiredSpace - driveInfo.AvailableFreeSpace) / 1024.0 / 1024.0:F2} MB of disk space");
@@ -415,7 +413,7 @@ public sealed class ValidationEngine
             }
             else
             {
-                result.AddInfo($"Disk space check: PASSED");
+                result.AddInfo("Disk space check: PASSED");
                 _logger.LogInformation(
                     "Disk space check PASSED: {AvailableMB:F2} MB available, {RequiredMB:F2} MB required",
                     driveInfo.AvailableFreeSpace / 1024.0 / 1024.0,

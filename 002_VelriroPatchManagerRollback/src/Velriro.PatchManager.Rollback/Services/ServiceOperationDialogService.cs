@@ -23,7 +23,7 @@ public class ServiceOperationDialogService : IServiceOperationDialogService
         _logger?.LogInformation("Preparing to show manual retry dialog for service '{ServiceName}' operation '{OperationType}'",
             serviceName, operationType);
 
-        var result = await Dispatcher.UIThread.InvokeAsync(async () =>
+        return await Dispatcher.UIThread.InvokeAsync(async () =>
         {
             _logger?.LogDebug("Attempting to get MainWindow on UI thread for service operation dialog");
             var mainWindow = GetMainWindow();
@@ -48,8 +48,6 @@ public class ServiceOperationDialogService : IServiceOperationDialogService
 
             return result ?? false;
         });
-
-        return result;
     }
 
     private Avalonia.Controls.Window? GetMainWindow()

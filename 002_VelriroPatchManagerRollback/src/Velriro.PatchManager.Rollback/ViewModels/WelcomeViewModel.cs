@@ -66,7 +66,7 @@ public class WelcomeViewModel : ViewModelBase
             if (File.Exists(manifestPath))
             {
                 var json = File.ReadAllText(manifestPath);
-                var backupInfo = System.Text.Json.JsonSerializer.Deserialize<BackupInfo>(json, JsonDefaults.ReadOptions);
+                var backupInfo = JsonSerializer.Deserialize<BackupInfo>(json, JsonDefaults.ReadOptions);
 
                 if (backupInfo != null)
                 {
