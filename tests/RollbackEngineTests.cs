@@ -137,6 +137,25 @@ public class RollbackEngineTests
     }
 
     [Fact]
+    public async Task RollbackEngineFailsWhenTheVersionCannotBeRestored()
+    {
+        using var backup = new TestBackup("FTK");
+
+        var rollback = new RollbackEngine(NullLogger<RollbackEngine>.Instance).RollbackModuleAsync(backup.Backup, "FTK");
+        // The module's registry key goes after the version was checked, while the services are stopped
+        while (backup.ServiceState("FTKService") != "Stopped")
+        {
+            await Task.Delay(50);
+        }
+        Directory.Delete(Path.Combine(Environment.GetEnvironmentVariable("VELRIRO_STUBS_DIR")!, "HKLM", "SOFTWARE", "Velriro", "FTK"), recursive: true);
+        var result = await rollback;
+
+        Assert.False(result.IsSuccessful);
+        Assert.False(result.VersionRestored);
+        Assert.Equal("original app", backup.Installed("FTK", "app.dll"));
+    }
+
+    [Fact]
     public async Task RollbackEngineRefusesAModuleAtAnotherVersion()
     {
         using var backup = new TestBackup("FTK");

@@ -1,3 +1,4 @@
+using System.Reflection;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
@@ -6,6 +7,7 @@ using Avalonia.VisualTree;
 using Velriro.PatchManager.Rollback.Models;
 using Velriro.PatchManager.Rollback.ViewModels;
 using Velriro.PatchManager.Rollback.Views;
+using Velriro.PatchManager.Shared.Models;
 
 namespace Velriro.PatchManager.Tests;
 
@@ -22,9 +24,9 @@ public class WizardTests
         return (viewModel, window);
     }
 
-    private static void WaitUntil(Func<bool> condition)
+    private static void WaitUntil(Func<bool> condition, int seconds = 30)
     {
-        var deadline = DateTime.UtcNow.AddSeconds(30);
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition())
         {
             Assert.True(DateTime.UtcNow < deadline, "timed out");
@@ -62,6 +64,87 @@ public class WizardTests
         Assert.Equal(["FTK", "EP"], selection.Modules.Select(m => m.ModuleName));
         Assert.Equal("Start Rollback", viewModel.NextButtonText);
         Assert.Single(window.GetVisualDescendants().OfType<ModuleSelectionView>());
+        Assert.True(viewModel.CanGoNext);
+
+        foreach (var module in selection.Modules)
+        {
+            module.IsSelected = false;
+        }
+        Assert.False(viewModel.CanGoNext);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void BackupWithNoModuleVersionsCannotStartARollback()
+    {
+        using var backup = new TestBackup("FTK");
+        backup.Backup.PreviousModuleVersions.Clear();
+        backup.SaveManifest();
+        Environment.SetEnvironmentVariable("ROLLBACK_BACKUP_DIR", backup.BackupDirectory);
+        var (viewModel, window) = OpenMainWindow();
+
+        viewModel.GoNextCommand.Execute().Subscribe();
+        WaitUntil(() => viewModel.CanGoNext);
+        viewModel.GoNextCommand.Execute().Subscribe();
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Empty(Assert.IsType<ModuleSelectionViewModel>(viewModel.CurrentView).Modules);
+        Assert.False(viewModel.CanGoNext);
+        window.Close();
+    }
+
+    [Fact]
+    public void WelcomeScreenBrowsedToAFolderWithNoBackupShowsNothingOfTheLastOne()
+    {
+        using var backup = new TestBackup("FTK");
+        var welcome = new WelcomeViewModel(new MainWindowViewModel(), backup.BackupDirectory);
+        Assert.Equal("FTK", welcome.ModulesInfo);
+
+        // What Browse does with the folder picked
+        welcome.BackupDirectory = backup.InstallDirectory("FTK");
+        typeof(WelcomeViewModel).GetMethod("LoadBackupInfo", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(welcome, null);
+
+        Assert.Equal(("Unknown", "Unknown", "Unknown"), (welcome.BackupDate, welcome.PatchVersion, welcome.ModulesInfo));
+    }
+
+    [AvaloniaFact]
+    public void ValidationScreenMarksOnlyTheChecksThatRan()
+    {
+        var missing = new ValidationViewModel(new MainWindowViewModel(), Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()));
+        WaitUntil(() => missing.ValidationComplete && !missing.IsValidating);
+
+        Assert.Equal(CheckStatus.Failed, missing.ValidationChecks[0].Status);
+        Assert.All(missing.ValidationChecks.Skip(1), check => Assert.Equal(CheckStatus.Skipped, check.Status));
+
+        // An installed file whose snapshot would not fit on the disk
+        using var backup = new TestBackup("FTK");
+        using (var file = File.OpenWrite(Path.Combine(backup.InstallDirectory("FTK"), "app.dll")))
+        {
+            file.SetLength(1L << 42);
+        }
+        var noSpace = new ValidationViewModel(new MainWindowViewModel(), backup.BackupDirectory);
+        WaitUntil(() => noSpace.ValidationComplete && !noSpace.IsValidating);
+
+        Assert.Equal(CheckStatus.Failed, noSpace.ValidationChecks[6].Status);
+        Assert.Equal(CheckStatus.Success, noSpace.ValidationChecks[7].Status);
+    }
+
+    [AvaloniaFact]
+    public void AbortedRollbackPutsTheSuiteVersionBack()
+    {
+        using var backup = new TestBackup("FTK");
+        backup.Backup.PatchConfiguration!.TargetProducts.SuiteRegistryConfig = new RegistryPathConfig { RegistryPath = @"SOFTWARE\Velriro\Suite", KeyName = "Version" };
+        backup.Backup.PreviousModuleVersions["__SUITE__"] = TestBackup.PreviousVersion;
+        backup.SetRegistryValue("Suite", "Version", TestBackup.PatchedVersion);
+        backup.SetService("FTKService", "Running NotStoppable");
+        var (viewModel, window) = OpenMainWindow();
+
+        // Headless, the Retry/Cancel dialog has no main window: it answers Cancel
+        viewModel.NavigateToProgress(new ValidationResult { BackupInfo = backup.Backup }, ["FTK"]);
+        WaitUntil(() => viewModel.CurrentView is ResultsViewModel, seconds: 120);
+
+        Assert.Equal(TestBackup.PatchedVersion, backup.RegistryValue("FTK", "Version"));
+        Assert.Equal(TestBackup.PatchedVersion, backup.RegistryValue("Suite", "Version"));
         window.Close();
     }
 

@@ -317,7 +317,7 @@ public sealed class RollbackEngine
             }
 
             // Set final result
-            result.IsSuccessful = !result.WasAborted && fileResult.success && result.ServicesFailedToStop.Count == 0;
+            result.IsSuccessful = !result.WasAborted && fileResult.success && versionRestored && result.ServicesFailedToStop.Count == 0;
             _logger.LogInformation("Rollback completed for {Module}: Success={Success}, Aborted={Aborted}, FilesRestored={Files}, ServicesFailedToStart={FailedStart}, Warnings={Warnings}",
                 moduleName, result.IsSuccessful, result.WasAborted, result.FilesRestored, result.ServicesFailedToStart.Count, result.Warnings.Count);
 

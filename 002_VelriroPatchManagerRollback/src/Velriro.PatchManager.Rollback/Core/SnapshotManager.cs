@@ -14,6 +14,7 @@ public class SnapshotManager
     private readonly ILogger<SnapshotManager> _logger;
     private readonly JsonSerializerOptions _jsonOptions;
     private const int MaxRetryAttempts = 3;
+    private const int SharingViolationError = 32; // Windows ERROR_SHARING_VIOLATION: the file is being used by another process
     private static readonly int[] RetryDelaysMs = { 10000, 30000, 60000 }; // 10s, 30s, 60s
 
     /// <summary>
@@ -407,7 +408,7 @@ public class SnapshotManager
                 _logger.LogInformation("Snapshot folder deleted successfully");
                 return true;
             }
-            catch (IOException ioEx) when (ioEx.Message.Contains("being used by another process"))
+            catch (IOException ioEx) when ((ioEx.HResult & 0xFFFF) == SharingViolationError)
             {
                 // Some files are locked (like font files being scanned)
                 // Try to delete what we can and log the locked files

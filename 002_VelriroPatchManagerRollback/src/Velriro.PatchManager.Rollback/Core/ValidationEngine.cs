@@ -429,8 +429,10 @@ public sealed class ValidationEngine
         
         // Check for conflicting processes
         _logger.LogInformation("Checking for conflicting processes...");
-        var currentProcessName = Process.GetCurrentProcess().ProcessName;
-        var conflictingProcesses = Process.GetProcessesByName("VelriroForensicToolsPatch")
+        using var currentProcess = Process.GetCurrentProcess();
+        var currentProcessName = currentProcess.ProcessName;
+        var installerProcesses = Process.GetProcessesByName("VelriroForensicToolsPatch");
+        var conflictingProcesses = installerProcesses
             .Where(p => p.ProcessName != currentProcessName)
             .ToList();
         if (conflictingProcesses.Any())
@@ -447,6 +449,11 @@ public sealed class ValidationEngine
         {
             result.AddInfo("No conflicting patch processes detected");
             _logger.LogInformation("No conflicting patch processes detected");
+        }
+
+        foreach (var process in installerProcesses.Except(conflictingProcesses))
+        {
+            process.Dispose();
         }
 
 

@@ -213,7 +213,7 @@ namespace Velriro.PatchManager.Rollback.ViewModels
             {
                 0 => true, // Welcome - always can continue
                 1 => false, // Validation - handled by ValidationViewModel
-                2 => true, // Module selection - always can continue
+                2 => CanGoNext, // Module selection - handled by ModuleSelectionViewModel
                 3 => true, // Progress - navigation buttons hidden
                 4 => false, // Results - no next
                 _ => false
@@ -246,6 +246,10 @@ namespace Velriro.PatchManager.Rollback.ViewModels
                     (complete, result, validating) => 
                         complete && result != null && result.IsValid && !validating)
                     .Subscribe(isValid => CanGoNext = isValid);
+            }
+            else if (CurrentView is ModuleSelectionViewModel moduleVm)
+            {
+                moduleVm.ContinueCommand.CanExecute.Subscribe(canContinue => CanGoNext = canContinue);
             }
         }
 

@@ -73,7 +73,9 @@ namespace Velriro.PatchManager.Rollback.ViewModels
                 }
             }
 
-            var canContinue = Observable.Return(true);
+            var canContinue = Modules
+                .Select(m => m.WhenAnyValue(x => x.IsSelected))
+                .CombineLatest(selected => selected.Any(isSelected => isSelected));
 
             ContinueCommand = ReactiveCommand.Create(OnContinue, canContinue);
             BackCommand = ReactiveCommand.Create(OnBack);

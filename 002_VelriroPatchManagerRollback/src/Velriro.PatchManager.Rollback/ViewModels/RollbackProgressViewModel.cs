@@ -88,6 +88,7 @@ public class RollbackProgressViewModel : ViewModelBase
     private async Task ExecuteRollbackAsync()
     {
         string? prevSuiteVersion = null;
+        string? patchedSuiteVersion = null;
         var result = new RollbackOperationResult
         {
             StartTime = DateTime.UtcNow
@@ -102,7 +103,7 @@ public class RollbackProgressViewModel : ViewModelBase
             }
 
             // Create required components
-            var loggerFactory = Microsoft.Extensions.Logging.LoggerFactory.Create(builder => builder.AddSerilog());
+            using var loggerFactory = Microsoft.Extensions.Logging.LoggerFactory.Create(builder => builder.AddSerilog());
             var snapshotLogger = loggerFactory.CreateLogger<SnapshotManager>();
             var snapshotManager = new SnapshotManager(snapshotLogger);
             
@@ -163,6 +164,7 @@ public class RollbackProgressViewModel : ViewModelBase
                                 if (verifyValue == prevSuiteVersion)
                                 {
                                     result.SuiteVersionRestored = true;
+                                    patchedSuiteVersion = currentVersion;
                                     Serilog.Log.Information("✓ Successfully restored Tool Suite version from {Current} to {Previous}", 
                                         currentVersion, prevSuiteVersion);
                                 }
@@ -276,6 +278,12 @@ public class RollbackProgressViewModel : ViewModelBase
             // Add module results
             result.ModuleResults.AddRange(moduleResults);
             result.WasReverted = wasReverted;
+
+            // The modules stayed at, or went back to, the patched version: so does the Tool Suite
+            if (!success)
+            {
+                RevertSuiteVersion(result, patchedSuiteVersion);
+            }
 
             // Update UI for each module result
             foreach (var moduleResult in moduleResults)
@@ -398,6 +406,10 @@ public class RollbackProgressViewModel : ViewModelBase
         catch (Exception ex)
         {
             Serilog.Log.Error(ex, "Rollback execution failed");
+            if (!result.ModuleResults.Any(m => m.IsSuccessful))
+            {
+                RevertSuiteVersion(result, patchedSuiteVersion);
+            }
 
             result.EndTime = DateTime.UtcNow;
 
@@ -427,6 +439,33 @@ public class RollbackProgressViewModel : ViewModelBase
             {
                 Serilog.Log.Error(navEx, "Failed to auto-navigate to Results screen after error");
             }
+        }
+    }
+
+    /// <summary>
+    /// Puts the Tool Suite version back to the patched version read before the rollback restored it
+    /// </summary>
+    private void RevertSuiteVersion(RollbackOperationResult result, string? patchedSuiteVersion)
+    {
+        var suiteConfig = _validationResult.BackupInfo?.PatchConfiguration?.TargetProducts.SuiteRegistryConfig;
+        if (patchedSuiteVersion == null || suiteConfig == null)
+        {
+            return;
+        }
+
+        try
+        {
+            using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(suiteConfig.RegistryPath, true);
+            if (key != null)
+            {
+                key.SetValue(suiteConfig.KeyName, patchedSuiteVersion, Microsoft.Win32.RegistryValueKind.String);
+                result.SuiteVersionRestored = false;
+                Serilog.Log.Information("Tool Suite version put back to {Patched}", patchedSuiteVersion);
+            }
+        }
+        catch (Exception ex)
+        {
+            Serilog.Log.Error(ex, "Failed to put the Tool Suite version back to {Patched}", patchedSuiteVersion);
         }
     }
 }

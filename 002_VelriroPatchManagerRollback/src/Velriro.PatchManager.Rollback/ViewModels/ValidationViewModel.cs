@@ -117,7 +117,7 @@ public class ValidationViewModel : ViewModelBase
 
         try
         {
-            var loggerFactory = LoggerFactory.Create(builder =>
+            using var loggerFactory = LoggerFactory.Create(builder =>
             {
                 builder.AddSerilog();
             });
@@ -283,6 +283,11 @@ public class ValidationViewModel : ViewModelBase
             ValidationChecks[6].Status = CheckStatus.Warning;
             ValidationChecks[6].Description = "Low disk space detected";
         }
+        else if (errors.Any(m => m.Contains("disk space")))
+        {
+            ValidationChecks[6].Status = CheckStatus.Failed;
+            ValidationChecks[6].Description = "Disk space check failed";
+        }
         else if (ValidationChecks[5].Status == CheckStatus.Success)
         {
             ValidationChecks[6].Status = CheckStatus.Success;
@@ -300,7 +305,7 @@ public class ValidationViewModel : ViewModelBase
             ValidationChecks[7].Status = CheckStatus.Failed;
             ValidationChecks[7].Description = "Conflicting patch installer detected";
         }
-        else if (ValidationChecks[6].Status != CheckStatus.Failed)
+        else if (ValidationChecks[6].Status == CheckStatus.Success)
         {
             ValidationChecks[7].Status = CheckStatus.Success;
             ValidationChecks[7].Description = "No conflicting processes";

@@ -60,6 +60,11 @@ public class WelcomeViewModel : ViewModelBase
 
     private void LoadBackupInfo()
     {
+        // Show nothing of a folder browsed to before
+        BackupDate = "Unknown";
+        PatchVersion = "Unknown";
+        ModulesInfo = "Unknown";
+
         try
         {
             var manifestPath = Path.Combine(_backupDirectory, "backup-manifest.json");
