@@ -147,7 +147,7 @@ public class RollbackEngineTests
         {
             await Task.Delay(50);
         }
-        Directory.Delete(Path.Combine(Environment.GetEnvironmentVariable("VELRIRO_STUBS_DIR")!, "HKLM", "SOFTWARE", "Velriro", "FTK"), recursive: true);
+        Directory.Delete(backup.RegistryKey("FTK"), recursive: true);
         var result = await rollback;
 
         Assert.False(result.IsSuccessful);

@@ -96,7 +96,10 @@ internal sealed class TestBackup : IDisposable
 
     public void Dispose() => Directory.Delete(_root, recursive: true);
 
-    private string RegistryKey(string module) => Path.Combine(_root, "stubs", "HKLM", "SOFTWARE", "Velriro", module);
+    /// <summary>
+    /// The folder of the stand-in registry key HKLM\SOFTWARE\Velriro\"module".
+    /// </summary>
+    public string RegistryKey(string module) => Path.Combine(_root, "stubs", "HKLM", "SOFTWARE", "Velriro", module);
 
     private string ServiceFile(string name) => Path.Combine(_root, "stubs", "services", name);
 
